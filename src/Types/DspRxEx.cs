@@ -1,0 +1,20 @@
+using YamahaRivage.Main;
+
+namespace YamahaRivage.Types
+{
+    /// <summary>
+    /// Limits for this model; modules compare channel numbers against them before sending set
+    /// commands.
+    /// </summary>
+    public class DspRxEx : Mixer
+    {
+        public override int MixerTyp => 4;
+        public override string ModelName => "DSP-RX-EX";
+        public override int MaxNumberOfMonoInput => 288;
+        public override int MaxNumberOfMixBus => 72;
+        public override int MaxNumberOfMatrixBus => 36;
+        public override int MaxNumberOfDca => 24;
+        public override int MaxNumberOfMuteGroup => 12;
+        public override int MaxNumberOfScene => 1000;
+    }
+}
