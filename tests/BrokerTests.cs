@@ -1,4 +1,8 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using MixingConsole;
 using Xunit;
 using YamahaRivage.Main;
@@ -84,6 +88,31 @@ namespace MixerControl.Tests
             Broker.Instance.Poll(Rig.Connected);
 
             Rig.WaitFor(mark, "MuteGroup OnMutegroup 6 1");
+        }
+
+        [Fact]
+        public void A_reply_line_split_across_two_reads_is_parsed_whole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var input = Rig.Wire(new Input(), "Mixer7Input2");
+            Broker.Instance.Initialize(7, 3, ((IPEndPoint) listener.LocalEndpoint).Port, "127.0.0.1");
+            input.Initialize(7, 2);
+            Broker.Instance.Connect(7);
+            var mark = Rig.Mark();
+
+            using (var console = listener.AcceptTcpClient())
+            {
+                var stream = console.GetStream();
+                stream.Write(Encoding.ASCII.GetBytes("NOTIFY set MIXER:Current/InCh/Fader/Level 8 0 -12"));
+                Thread.Sleep(200);
+                stream.Write(Encoding.ASCII.GetBytes("34\n"));
+
+                Rig.WaitFor(mark, "Mixer7Input2 OnInputLevel 1 -1234");
+            }
+
+            listener.Stop();
+            Assert.DoesNotContain("Mixer7Input2 OnInputLevel 1 -12", Rig.Since(mark));
         }
 
         [Fact]

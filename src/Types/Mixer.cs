@@ -42,6 +42,7 @@ namespace YamahaRivage.Types
         private TCPClient _client;
         private bool _debug;
         private bool _isConnected;
+        private string _rxRest = "";
         private CTimer _timer;
 
         public virtual int MixerTyp => 0;
@@ -499,9 +500,12 @@ namespace YamahaRivage.Types
             // connect.
             if (rxSize > 0)
             {
-                // Chunks are parsed as received, so a line split across two reads is handled as
-                // two partial lines.
-                TcpReceive(Encoding.Default.GetString(tcpClient.IncomingDataBuffer, 0, rxSize));
+                // Only whole lines are parsed; the part after the last newline waits for the next
+                // read.
+                var data = _rxRest + Encoding.Default.GetString(tcpClient.IncomingDataBuffer, 0, rxSize);
+                var end = data.LastIndexOf('\n') + 1;
+                _rxRest = data.Substring(end);
+                if (end > 0) TcpReceive(data.Substring(0, end));
                 _client.ReceiveDataAsync(TcpReceiveCallback);
             }
         }
@@ -512,6 +516,7 @@ namespace YamahaRivage.Types
             if (tcpClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED && !_isConnected)
             {
                 _isConnected = true;
+                _rxRest = "";
                 _client.ReceiveDataAsync(TcpReceiveCallback);
                 TcpSend("devstatus runmode \n");
             }
