@@ -49,10 +49,10 @@ namespace YamahaRivage.Main
         case 4:
           _dictMixer.TryAdd(id, new DspRxEx());
           break;
-        // An unknown type adds nothing, so GetMixer returns null and the Initialize call below
-        // throws.
+        // An unknown type adds nothing and is reported.
         default:
-          break;
+          OnMsg("Error: Unknown Mixer Typ!");
+          return;
       }
 
       var mixer = (Mixer) GetMixer(id);
