@@ -78,7 +78,6 @@ namespace MixerControl.Tests
                 "Orphan OnMsg Error: Mixer ID didn't exist or not initialized",
                 "Input2 OnMsg Error: Modul already initialized",
                 "SecondInput2 OnMsg Error: Input Modul with this Channel Range already exists.",
-                "SecondInput2 OnInitComplete 1",
                 "MixSendBus49 OnMsg Error: MixBus Number too high",
                 "MatrixSendBus25 OnMsg Error: MixBus Number too high"
             }, Rig.Since(mark));

@@ -21,7 +21,11 @@ namespace YamahaRivage.Modules
             // Checked first because Add on a Dictionary throws on an existing key.
             if (_mixer.DictModuleDca.ContainsKey(modulId))
                 OnMsg("Error: DCA Modul with this Channel Range already exists.");
-            else _mixer.DictModuleDca.Add(modulId, this);
+            else
+            {
+                _mixer.DictModuleDca.Add(modulId, this);
+                OnInitComplete(1);
+            }
         }
 
         public void Poll()

@@ -20,7 +20,7 @@ namespace YamahaRivage.Modules
         {
             if (_mixer.DictModuleInput.ContainsKey(modulId))
                 OnMsg("Error: Input Modul with this Channel Range already exists.");
-            else _mixer.DictModuleInput.TryAdd(modulId, this);
+            else if (_mixer.DictModuleInput.TryAdd(modulId, this)) OnInitComplete(1);
         }
 
         //Request Input Status from Mixer

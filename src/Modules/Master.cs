@@ -16,7 +16,7 @@ namespace YamahaRivage.Modules
         {
             if (_mixer.DictModuleMaster.ContainsKey(1))
                 OnMsg("Error: Master Modul with this Channel Range already exists.");
-            else _mixer.DictModuleMaster.TryAdd(1, this);
+            else if (_mixer.DictModuleMaster.TryAdd(1, this)) OnInitComplete(1);
         }
 
         public void Initialize(int id)
@@ -27,7 +27,6 @@ namespace YamahaRivage.Modules
             if (broker.GetMixer(id) != null)
             {
                 _mixer = (Mixer)broker.GetMixer(id);
-                OnInitComplete(1);
                 addModule();
             }
             else OnMsg("Error: Mixer ID didn't exist");

@@ -20,8 +20,8 @@ namespace YamahaRivage.Modules
     {
       if (_mixer.DictModuleMatrixBus.ContainsKey(modulId))
         OnMsg("Error: MatrixBus Modul with this Channel Range already exists.");
-      else
-        _mixer.DictModuleMatrixBus.TryAdd(modulId, this);
+      else if (_mixer.DictModuleMatrixBus.TryAdd(modulId, this))
+        OnInitComplete(1);
     }
 
     internal void Poll()

@@ -20,12 +20,18 @@ namespace YamahaRivage.Modules
     {
       if (_mixer.DictModuleMatrixSend.ContainsKey(modulId))
         OnMsg("Error: MatrixSend Modul with this Channel/Bus Combination already exists.");
-      else
-        _mixer.DictModuleMatrixSend.TryAdd(modulId, this);
+      else if (_mixer.DictModuleMatrixSend.TryAdd(modulId, this))
+        OnInitComplete(1);
     }
 
     public void Initialize(int id, int bus, int channelBlock)
     {
+      if (initialized)
+      {
+        OnMsg("Error: Modul already initialized");
+        return;
+      }
+
       _bus = bus;
       _channelBlock = channelBlock;
 
@@ -39,14 +45,6 @@ namespace YamahaRivage.Modules
 
       _mixer = (Mixer) broker.GetMixer(id);
 
-      // Checked after the mixer lookup, so a second call still replaces _mixer before it is
-      // refused.
-      if (initialized)
-      {
-        OnMsg("Error: Modul already initialized");
-        return;
-      }
-
       // Only the upper bound of the bus number is checked; bus 0 would send index -1.
       if (_bus > _mixer.MaxNumberOfMatrixBus)
       {
@@ -57,7 +55,6 @@ namespace YamahaRivage.Modules
       // Key packs block and bus: block 3 on bus 2 gives 203. Blocks must stay below 100 to keep
       // keys distinct.
       addModule(_channelBlock + _bus * 100);
-      OnInitComplete(1);
       initialized = true;
     }
 
@@ -67,14 +64,14 @@ namespace YamahaRivage.Modules
       //Get Matrix Send State
       for (var i = GetChannelByModulChannel(1); i <= GetChannelByModulChannel(ChannelsPerBlock); i++)
       {
-        // Channels past the mono inputs are shifted to start again at 1; with 144 mono inputs,
-        // channel 145 is sent as index 0.
+        // Channels past the mono inputs are polled only up to the stereo inputs, shifted to start
+        // again at 1; with 144 mono inputs, channel 145 is sent as index 0.
         if (i <= _mixer.MaxNumberOfMonoInput)
         {
           _mixer.TcpSend($@"get MIXER:Current/InCh/ToMtrx/On {i - 1} {_bus - 1}" + "\n");
           _mixer.TcpSend($@"get MIXER:Current/InCh/ToMtrx/Level {i - 1} {_bus - 1}" + "\n");
         }
-        else
+        else if (i <= _mixer.MaxNumberOfMonoInput + _mixer.MaxNumberOfStereoInput)
         {
           var sCh = i - _mixer.MaxNumberOfMonoInput;
 

@@ -16,8 +16,8 @@ namespace YamahaRivage.Modules
     {
       if (_mixer.DictModuleMixBus.ContainsKey(modulId))
         OnMsg("Error: MixBus Modul with this Channel Range already exists.");
-      else
-        _mixer.DictModuleMixBus.TryAdd(modulId, this);
+      else if (_mixer.DictModuleMixBus.TryAdd(modulId, this))
+        OnInitComplete(1);
     }
 
     public void Poll()

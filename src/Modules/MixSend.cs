@@ -20,12 +20,18 @@ namespace YamahaRivage.Modules
     {
       if (_mixer.DictModuleMixSend.ContainsKey(modulId))
         OnMsg("Error: MixSend Modul with this Channel/Bus Combination already exists.");
-      else
-        _mixer.DictModuleMixSend.TryAdd(modulId, this);
+      else if (_mixer.DictModuleMixSend.TryAdd(modulId, this))
+        OnInitComplete(1);
     }
 
     public void Initialize(int id, int bus, int channelBlock)
     {
+      if (initialized)
+      {
+        OnMsg("Error: Modul already initialized");
+        return;
+      }
+
       _bus = bus;
       _channelBlock = channelBlock;
 
@@ -39,12 +45,6 @@ namespace YamahaRivage.Modules
 
       _mixer = (Mixer) broker.GetMixer(id);
 
-      if (initialized)
-      {
-        OnMsg("Error: Modul already initialized");
-        return;
-      }
-
       // The bus is checked against mix buses here, while the sends themselves are limited to mono
       // inputs.
       if (_bus > _mixer.MaxNumberOfMixBus)
@@ -55,7 +55,6 @@ namespace YamahaRivage.Modules
 
       // Key is block + bus*100; block 1 on bus 12 gives 1201.
       addModule(_channelBlock + _bus * 100);
-      OnInitComplete(1);
       initialized = true;
     }
 

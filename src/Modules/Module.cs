@@ -28,6 +28,12 @@ namespace YamahaRivage.Modules
     /// </summary>
     public void Initialize(int id, int channelBlock)
     {
+      if (initialized)
+      {
+        OnMsg("Error: Modul already initialized");
+        return;
+      }
+
       _channelBlock = channelBlock;
 
       var broker = new Broker();
@@ -40,16 +46,9 @@ namespace YamahaRivage.Modules
 
       _mixer = (Mixer) broker.GetMixer(id);
 
-      if (initialized)
-      {
-        OnMsg("Error: Modul already initialized");
-        return;
-      }
-
-      // Registration and the completion signal happen only on the first successful call per
-      // instance.
+      // Registration happens only on the first successful call per instance; addModule signals
+      // completion when it registers.
       addModule(_channelBlock);
-      OnInitComplete(1);
       initialized = true;
     }
 

@@ -18,8 +18,8 @@ namespace YamahaRivage.Modules
       // A mixer has only one mute group module, always stored under key 1.
       if (_mixer.DictModuleMutegroup.ContainsKey(1))
         OnMsg("Error: MuteGroup Modul with this Channel Range already exists.");
-      else
-        _mixer.DictModuleMutegroup.TryAdd(1, this);
+      else if (_mixer.DictModuleMutegroup.TryAdd(1, this))
+        OnInitComplete(1);
     }
 
     public void Initialize(int id)
@@ -28,8 +28,7 @@ namespace YamahaRivage.Modules
       if (broker.GetMixer(id) != null)
       {
         _mixer = (Mixer) broker.GetMixer(id);
-        // Signals completion before registering, and registration is not guarded against repeats.
-        OnInitComplete(1);
+        // Completion is signalled only when the registration succeeds.
         addModule();
       }
       else

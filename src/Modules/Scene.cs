@@ -15,8 +15,8 @@ namespace YamahaRivage.Modules
       // Only one scene module per mixer, under key 1.
       if (_mixer.DictModuleScene.ContainsKey(1))
         OnMsg("Error: Scene Modul already exists.");
-      else
-        _mixer.DictModuleScene.TryAdd(1, this);
+      else if (_mixer.DictModuleScene.TryAdd(1, this))
+        OnInitComplete(1);
     }
 
     public void Initialize(int id)
@@ -25,7 +25,6 @@ namespace YamahaRivage.Modules
       if (broker.GetMixer(id) != null)
       {
         _mixer = (Mixer) broker.GetMixer(id);
-        OnInitComplete(1);
         addModule();
       }
       else
