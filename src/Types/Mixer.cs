@@ -182,10 +182,7 @@ namespace YamahaRivage.Types
             else if (data.Contains("paramsetver"))
                 _broker.OnParamSetVersion(data.Replace("OK devinfo paramsetver", "").Replace("\"", "").Trim());
             else if (data.Contains("productname"))
-            {
-                var modelName = (data.Replace("OK devinfo productname", "").Replace("\"", "").Trim());
-                _broker.OnModelName(modelName);
-            }
+                _broker.OnModelName(data.Replace("OK devinfo productname", "").Replace("\"", "").Trim());
             else if (data.Contains("version"))
                 _broker.OnFirmwareVersion(data.Replace("OK devinfo version", "").Replace("\"", "").Trim());
         }
@@ -210,80 +207,73 @@ namespace YamahaRivage.Types
                 else if (dataLine.Contains("OK devinfo")) ParseDevInfo(dataLine); //DEVINFO
                 else if (dataLine.Contains("/InCh/Fader/Level")) //CHANNEL FADER LEVEL 
                 {
-                    var module = 0;
                     // Expects at least channel, second index and value as the first three numbers
                     // on the line.
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = Input.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = Input.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleInput.ContainsKey(module))
                             DictModuleInput[module].ParseMonoInputLevel(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("/InCh/Fader/On")) //CHANNEL FADER ON 
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = Input.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = Input.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleInput.ContainsKey(module))
                             DictModuleInput[module].ParseMonoInputOn(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("DCA/Fader/Level") || dataLine.Contains("DcaCh/Fader/Level")) //DCA FADER 
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = Dca.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = Dca.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleDca.ContainsKey(module))
                             DictModuleDca[module].ParseDcaLevel(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("DCA/Fader/On") || dataLine.Contains("DcaCh/Fader/On")) //DCA FADER ON 
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = Dca.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = Dca.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleDca.ContainsKey(module)) DictModuleDca[module].ParseDcaOn(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("Mix/Fader/Level")) //MIXBUS FADER LEVEL
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MixBus.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = MixBus.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleMixBus.ContainsKey(module))
                             DictModuleMixBus[module].ParseMixBusLevel(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("Mix/Fader/On")) //MIXBUS FADER ON
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MixBus.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = MixBus.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleMixBus.ContainsKey(module))
                             DictModuleMixBus[module].ParseMixBusOn(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("/InCh/ToMix/Level")) //CHANNEL TO MIX LEVEL 
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
                         // Key is the input block plus (send index + 1) * 100, e.g. channel 10 to
                         // mix 3: block 2 + 4 * 100 = 402.
-                        module = MixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
+                        var module = MixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
                         if (DictModuleMixSend.ContainsKey(module))
                             DictModuleMixSend[module].ParseMonoMixSendLevel(dataLineAnalyzed[0], dataLineAnalyzed[1],
                                 dataLineAnalyzed[2]);
@@ -291,11 +281,10 @@ namespace YamahaRivage.Types
                 }
                 else if (dataLine.Contains("/InCh/ToMix/On")) //CHANNEL TO MIX ON
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
+                        var module = MixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
                         if (DictModuleMixSend.ContainsKey(module))
                             DictModuleMixSend[module].ParseMonoMixSendOn(dataLineAnalyzed[0], dataLineAnalyzed[1],
                                 dataLineAnalyzed[2]);
@@ -303,34 +292,31 @@ namespace YamahaRivage.Types
                 }
                 else if (dataLine.Contains("Mtrx/Fader/Level")) //MATRIXBUS FADER LEVEL
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MatrixBus.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = MatrixBus.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleMatrixBus.ContainsKey(module))
                             DictModuleMatrixBus[module].ParseMatrixBusLevel(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("Mtrx/Fader/On")) //MATRIXBUS FADER ON
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MatrixBus.GetBlockByParam0(dataLineAnalyzed[0]);
+                        var module = MatrixBus.GetBlockByParam0(dataLineAnalyzed[0]);
                         if (DictModuleMatrixBus.ContainsKey(module))
                             DictModuleMatrixBus[module].ParseMatrixBusOn(dataLineAnalyzed[0], dataLineAnalyzed[2]);
                     }
                 }
                 else if (dataLine.Contains("/InCh/ToMtrx/Level")) //CHANNEL TO Matrix LEVEL 
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
                         // Same key scheme as mix sends: input block plus (matrix index + 1) * 100.
-                        module = MatrixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
+                        var module = MatrixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
                         if (DictModuleMatrixSend.ContainsKey(module))
                             DictModuleMatrixSend[module].ParseMonoMatrixSendLevel(dataLineAnalyzed[0], dataLineAnalyzed[1],
                                 dataLineAnalyzed[2]);
@@ -338,11 +324,10 @@ namespace YamahaRivage.Types
                 }
                 else if (dataLine.Contains("/InCh/ToMtrx/On")) //CHANNEL TO Matrix ON
                 {
-                    var module = 0;
                     var dataLineAnalyzed = AnalyzeParams(dataLine);
                     if (dataLineAnalyzed.Length >= 3)
                     {
-                        module = MatrixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
+                        var module = MatrixSend.GetBlockByParam0(dataLineAnalyzed[0]) + (dataLineAnalyzed[1] + 1) * 100;
                         if (DictModuleMatrixSend.ContainsKey(module))
                             DictModuleMatrixSend[module].ParseMonoMatrixSendOn(dataLineAnalyzed[0], dataLineAnalyzed[1],
                                 dataLineAnalyzed[2]);
