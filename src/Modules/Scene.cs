@@ -44,16 +44,16 @@ namespace YamahaRivage.Modules
          OnScene((ushort)scene, (ushort)subScene);
      }
 
-    public void Recall(int scene, int subSzene)
+    public void Recall(int scene, int subScene)
     {
       // Accepts scenes 1..999 and sub-scenes 0..99; maxSceneRivage is not used here.
-      if (scene < 1 || scene > 999 || subSzene < 0 || subSzene > 99) 
+      if (scene < 1 || scene > 999 || subScene < 0 || subScene > 99) 
       {
         OnMsg("Error: Wrong scene number");
         return;
       }
       // The sub-scene is padded to two digits: scene 12, sub-scene 5 is sent as "12.05".
-      _mixer.TcpSend($@"ssrecallt_ex MIXER:Lib/Scene" + $" \"{scene}.{subSzene:00}\"\n");
+      _mixer.TcpSend($@"ssrecallt_ex MIXER:Lib/Scene" + $" \"{scene}.{subScene:00}\"\n");
     }
   }
 }

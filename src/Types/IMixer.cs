@@ -32,7 +32,7 @@ namespace YamahaRivage.Types
 
     void Poll();
 
-    void Debug(bool b);
+    void Debug(bool debug);
 
     void Connect();
 

@@ -63,10 +63,10 @@ namespace YamahaRivage.Types
             _broker.OnMsg(msg); //MESSAGE Callback 
         }
 
-        public void Debug(bool b)
+        public void Debug(bool debug)
         {
-            _debug = b;
-            _broker.OnMsg(string.Format("Mixer Debug Status: {0}", b)); //MESSAGE Callback 
+            _debug = debug;
+            _broker.OnMsg(string.Format("Mixer Debug Status: {0}", debug)); //MESSAGE Callback 
         }
 
         public void Connect()
@@ -388,13 +388,13 @@ namespace YamahaRivage.Types
         /// </summary>
         public int[] AnalyzeParams(string data)
         {
-            var value = Regex.Matches(data, @"-?\d+");
-            var dataLineParams = new int[value.Count];
+            var matches = Regex.Matches(data, @"-?\d+");
+            var dataLineParams = new int[matches.Count];
             var counter = 0;
-            foreach (var params_Value in value)
+            foreach (var match in matches)
             {
-                if (!string.IsNullOrEmpty(value[counter].Value))
-                    dataLineParams[counter] = int.Parse(value[counter].Value);
+                if (!string.IsNullOrEmpty(matches[counter].Value))
+                    dataLineParams[counter] = int.Parse(matches[counter].Value);
                 else
                     dataLineParams[counter] = 0;
                 counter++;
