@@ -57,11 +57,11 @@ namespace YamahaRivage.Modules
     /// </summary>
     internal int getValueInBoundaries(int value)
     {
-      if (value < -32768)
-        value = -32768;
+      if (value < short.MinValue)
+        value = short.MinValue;
 
-      if (value > 32767)
-        value = 32767;
+      if (value > short.MaxValue)
+        value = short.MaxValue;
 
       return value;
     }
